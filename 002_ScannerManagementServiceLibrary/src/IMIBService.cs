@@ -1,0 +1,44 @@
+using Newtonsoft.Json;
+using System;
+using System.IO;
+using System.Runtime.Serialization.Json;
+using System.ServiceModel;
+using System.ServiceModel.Web;
+
+namespace ScannerManagementServiceLibrary
+{
+    // メモ: [リファクター] メニューの [名前の変更] コマンドを使用すると、コードと config ファイルで同時にインターフェイス名 "IMIBService" を変更できます。
+    [ServiceContract]
+    public interface IMIBService
+    {
+        /// <summary>
+        /// スキャナ情報の取得
+        /// </summary>
+        [OperationContract]
+        Stream GeScannerInfo();
+
+        /// <summary>
+        /// スキャナの設定ファイルの生成
+        /// </summary>
+        [OperationContract]
+        Stream CreateScannerSettingFile(long Type, long SubType);
+
+        /// <summary>
+        /// スキャナの設定ファイルの生成状態取得
+        /// </summary>
+        [OperationContract]
+        Stream GetScannerSettingFileStatus();
+
+        /// <summary>
+        /// スキャナの設定ファイルの取得
+        /// </summary>
+        [OperationContract]
+        Stream GetScannerSettingFile();
+
+        /// <summary>
+        /// スキャナの設定ファイルの削除
+        /// </summary>
+        [OperationContract]
+        void DeleteScannerSettingFile();
+    }
+}
