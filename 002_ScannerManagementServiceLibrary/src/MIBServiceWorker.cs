@@ -615,15 +615,15 @@ namespace ScannerManagementServiceLibrary
                 // ends as Status 3.
                 if (info.UpdateType == 1 && info.SubType == 4)
                 {
-                    cmdPath = UtilityScannerConnector.CreateSettingExportCommandFile(info.FileID, modelName, "Get-ScannerSetting", outFilePath, out path, out command);
+                    cmdPath = UtilityScannerConnector.CreateSettingExportCommandFile(info.FileID, modelName, "Get-ScannerSetting", outFilePath, ref path, ref command);
                 }
                 else if (info.UpdateType == 1 && info.SubType == 6)
                 {
-                    cmdPath = UtilityScannerConnector.CreateSettingExportCommandFile(info.FileID, modelName, "Get-PushJobSetting", outFilePath, out path, out command);
+                    cmdPath = UtilityScannerConnector.CreateSettingExportCommandFile(info.FileID, modelName, "Get-PushJobSetting", outFilePath, ref path, ref command);
                 }
                 else if (info.UpdateType == 1 && info.SubType >= 100 && info.SubType < 200)
                 {
-                    cmdPath = UtilityScannerConnector.CreateSettingExportCommandFile(info.FileID, modelName, UtilityScannerConnector.CreateOperationForLocalizeFile(info.SubType), outFilePath, out path, out command);
+                    cmdPath = UtilityScannerConnector.CreateSettingExportCommandFile(info.FileID, modelName, UtilityScannerConnector.CreateOperationForLocalizeFile(info.SubType), outFilePath, ref path, ref command);
                 }
                 else
                 {
