@@ -15,30 +15,35 @@ namespace ScannerManagementServiceLibrary
         /// スキャナ情報の取得
         /// </summary>
         [OperationContract]
+        [WebGet(UriTemplate = "Info")]
         Stream GeScannerInfo();
 
         /// <summary>
         /// スキャナの設定ファイルの生成
         /// </summary>
         [OperationContract]
+        [WebInvoke(UriTemplate = "Info/Scanner?Type={Type}&SubType={SubType}", Method = "PUT")]
         Stream CreateScannerSettingFile(long Type, long SubType);
 
         /// <summary>
         /// スキャナの設定ファイルの生成状態取得
         /// </summary>
         [OperationContract]
+        [WebGet(UriTemplate = "Info/Scanner")]
         Stream GetScannerSettingFileStatus();
 
         /// <summary>
         /// スキャナの設定ファイルの取得
         /// </summary>
         [OperationContract]
+        [WebGet(UriTemplate = "Info/Scanner/File")]
         Stream GetScannerSettingFile();
 
         /// <summary>
         /// スキャナの設定ファイルの削除
         /// </summary>
         [OperationContract]
+        [WebInvoke(UriTemplate = "Info/Scanner", Method = "DELETE")]
         void DeleteScannerSettingFile();
     }
 }

@@ -15,6 +15,7 @@ namespace ScannerManagementServiceLibrary
         /// スキャナプログラム更新データ作成
         /// </summary>
         [OperationContract]
+        [WebInvoke(UriTemplate = "Update?Type={Type}&SubType={SubType}", Method = "PUT")]
         Stream CreateUpdateFile(Stream streamData, long Type, long SubType);
 
         /// <summary>
@@ -22,6 +23,7 @@ namespace ScannerManagementServiceLibrary
         /// stated by this contract.
         /// </summary>
         [OperationContract]
+        [WebInvoke(UriTemplate = "Update/resumable", Method = "POST")]
         Stream CreateChunkedUpdateFile(Stream streamData);
 
         /// <summary>
@@ -29,18 +31,22 @@ namespace ScannerManagementServiceLibrary
         /// content.
         /// </summary>
         [OperationContract]
+        [WebInvoke(UriTemplate = "Update/resumable/{FileID}", Method = "PUT")]
         Stream UploadUpdateFile(Stream streamData, string FileID);
 
         [OperationContract]
+        [WebInvoke(UriTemplate = "Update/{FileID}", Method = "DELETE")]
         void DeleteUpdateFile(string FileID);
 
         [OperationContract]
+        [WebGet(UriTemplate = "Update")]
         Stream GetUpdateFileList();
 
         /// <summary>
         /// FileID picks one entry, unlike GetUpdateFileList, which takes no arguments.
         /// </summary>
         [OperationContract]
+        [WebGet(UriTemplate = "Update/{FileID}")]
         Stream GetUpdateFileInformation(string FileID); 
     }
 }

@@ -38,7 +38,6 @@ namespace ScannerManagementServiceLibrary
 
         }
 
-        [WebGet(UriTemplate = "Log/Type")]
         public Stream GetLogType()
         {
             try
@@ -63,7 +62,6 @@ namespace ScannerManagementServiceLibrary
         }
 
 
-        [WebInvoke(UriTemplate = "Log/Type?ID={ID}", Method = "PUT")]
         public Stream SetLogType(long ID)
         {
             try
@@ -107,7 +105,6 @@ namespace ScannerManagementServiceLibrary
 
 
 
-        [WebGet(UriTemplate = "Log")]
         public Stream GetLogInformation()
         {
             try
@@ -129,7 +126,6 @@ namespace ScannerManagementServiceLibrary
 
 
 
-        [WebGet(UriTemplate = "Log/File")]
         public Stream GetLogFile()
         {
             m_LogWorker.RalroVanLog.WriteLog(string.Format("[SMSLIB] GetLogFile START"), RALROVAN_LOGTYPE.RALROVANLOG_DEBUG);
@@ -195,7 +191,6 @@ namespace ScannerManagementServiceLibrary
 
 
 
-        [WebInvoke(UriTemplate = "Log/File", Method = "PUT")]
         public Stream CreateLogFile()
         {
             try
@@ -217,7 +212,6 @@ namespace ScannerManagementServiceLibrary
 
 
 
-        [WebInvoke(UriTemplate = "Log/File", Method = "DELETE")]
         public void DeleteLogFile()
         {
             try
@@ -243,7 +237,6 @@ namespace ScannerManagementServiceLibrary
         }
 
 
-        [WebInvoke(UriTemplate = "Update?Type={Type}&SubType={SubType}", Method = "PUT")]
         public Stream CreateUpdateFile(Stream streamData, long Type, long SubType)
         {
             try
@@ -274,7 +267,6 @@ namespace ScannerManagementServiceLibrary
 
 
 
-        [WebInvoke(UriTemplate = "Update/resumable", Method = "POST")]
         public Stream CreateChunkedUpdateFile(Stream streamData)
         {
             try
@@ -307,7 +299,6 @@ namespace ScannerManagementServiceLibrary
         }
 
 
-        [WebInvoke(UriTemplate = "Update/resumable/{FileID}", Method = "PUT")]
         public Stream UploadUpdateFile(Stream streamData, string FileID)
         {
             try
@@ -334,7 +325,6 @@ namespace ScannerManagementServiceLibrary
 
 
 
-        [WebInvoke(UriTemplate = "Update/{FileID}", Method = "DELETE")]
         public void DeleteUpdateFile(string FileID)
         {
             try
@@ -360,7 +350,6 @@ namespace ScannerManagementServiceLibrary
         }
 
 
-        [WebGet(UriTemplate = "Update")]
         public Stream GetUpdateFileList()
         {
             try
@@ -388,7 +377,6 @@ namespace ScannerManagementServiceLibrary
         }
 
 
-        [WebGet(UriTemplate = "Update/{FileID}")]
         public Stream GetUpdateFileInformation(string FileID)
         {
             try
@@ -415,7 +403,6 @@ namespace ScannerManagementServiceLibrary
             return null;
         }
 
-        [WebGet(UriTemplate = "Info")]
         public Stream GeScannerInfo()
         {
             try
@@ -448,7 +435,6 @@ namespace ScannerManagementServiceLibrary
 
 
 
-        [WebInvoke(UriTemplate = "Info/Scanner?Type={Type}&SubType={SubType}", Method = "PUT")]
         public Stream CreateScannerSettingFile(long Type, long SubType)
         {
             try
@@ -474,7 +460,6 @@ namespace ScannerManagementServiceLibrary
 
 
 
-        [WebGet(UriTemplate = "Info/Scanner")]
         public Stream GetScannerSettingFileStatus()
         {
             try
@@ -498,7 +483,6 @@ namespace ScannerManagementServiceLibrary
         }
 
 
-        [WebInvoke(UriTemplate = "Info/Scanner", Method = "DELETE")]
         public void DeleteScannerSettingFile()
         {
             try
@@ -527,7 +511,6 @@ namespace ScannerManagementServiceLibrary
         }
 
 
-        [WebGet(UriTemplate = "Info/Scanner/File")]
         public Stream GetScannerSettingFile()
         {
             m_LogWorker.RalroVanLog.WriteLog(string.Format("[SMSLIB] GetScannerSettingFile START"), RALROVAN_LOGTYPE.RALROVANLOG_DEBUG);
