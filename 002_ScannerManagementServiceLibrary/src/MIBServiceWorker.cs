@@ -523,10 +523,10 @@ namespace ScannerManagementServiceLibrary
                     {
                         throw new UnauthorizedAccessException();
                     }
-                    // The old file path is built from the new SubType, not the stored one, so its
-                    // extension only matches when both requests use the same kind of export.
-                    // File.Delete does nothing when that file does not exist.
-                    File.Delete(CreateSettingFilePath(info.FileID, SubType));
+                    // The old file path is built from the stored SubType, so the previous export's
+                    // file goes whatever kind the new request asks for. File.Delete does nothing
+                    // when that file does not exist.
+                    File.Delete(CreateSettingFilePath(info.FileID, info.SubType));
                 }
                 else
                 {

@@ -158,8 +158,8 @@ namespace ScannerManagementServiceLibrary
             {
                 stream = m_LogWorker.ReadLogFile(offset, end - offset);
             }
-            catch (NotFiniteNumberException ex){
-                m_LogWorker.RalroVanLog.WriteLog(string.Format("[SMSLIB] GetLogFile NotFiniteNumberException Error = 0x{0}, Msg = {1}, TargetSite = {2}, StackTrace = {3}", ex.HResult.ToString("X8"), ex.Message, ex.TargetSite.Name, ex.StackTrace), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
+            catch (FileNotFoundException ex){
+                m_LogWorker.RalroVanLog.WriteLog(string.Format("[SMSLIB] GetLogFile FileNotFoundException Error = 0x{0}, Msg = {1}, TargetSite = {2}, StackTrace = {3}", ex.HResult.ToString("X8"), ex.Message, ex.TargetSite.Name, ex.StackTrace), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
             }
             catch (UnauthorizedAccessException ex){
@@ -540,16 +540,15 @@ namespace ScannerManagementServiceLibrary
             }
 
             MemoryStream stream = null;
+            MIBServiceWorker MIBWorker = new MIBServiceWorker();
+            MIBWorker.TraceLog = m_LogWorker.RalroVanLog;
             try
             {
-                MIBServiceWorker MIBWorker = new MIBServiceWorker();
-                MIBWorker.TraceLog = m_LogWorker.RalroVanLog;
-
                 stream = MIBWorker.ReadSettingFile(offset, end - offset);
             }
-            catch (NotFiniteNumberException ex)
+            catch (FileNotFoundException ex)
             {
-                m_LogWorker.RalroVanLog.WriteLog(string.Format("[SMSLIB] GetScannerSettingFile NotFiniteNumberException Error = 0x{0}, Msg = {1}, TargetSite = {2}, StackTrace = {3}", ex.HResult.ToString("X8"), ex.Message, ex.TargetSite.Name, ex.StackTrace), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
+                m_LogWorker.RalroVanLog.WriteLog(string.Format("[SMSLIB] GetScannerSettingFile FileNotFoundException Error = 0x{0}, Msg = {1}, TargetSite = {2}, StackTrace = {3}", ex.HResult.ToString("X8"), ex.Message, ex.TargetSite.Name, ex.StackTrace), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
             }
             catch (UnauthorizedAccessException ex)
@@ -566,7 +565,7 @@ namespace ScannerManagementServiceLibrary
             {
                 return null;
             }
-            LogInformation Info = m_LogWorker.GetLogInformation();
+            UpdateInformation Info = MIBWorker.GetSettingInformation();
 
             WebOperationContext.Current.OutgoingResponse.ContentType = "application/octet-stream";
             WebOperationContext.Current.OutgoingResponse.ContentLength = stream.Length;

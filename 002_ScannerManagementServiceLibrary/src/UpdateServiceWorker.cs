@@ -442,6 +442,7 @@ namespace ScannerManagementServiceLibrary
 
                 ui.FileName = UploadFileName(FileID, FileContetType);
                 ui.UpdateType = fi.UpdateType;
+                ui.SubType = fi.SubType;
                 ui.Size = fe.Length;
                 ui.ContentLength = fi.DeclaredSize;
                 ui.createdDate = fe.CreationTime.ToString("O");
@@ -586,6 +587,7 @@ namespace ScannerManagementServiceLibrary
 
                 res.FileName = fi.FileName;
                 res.UpdateType = fi.UpdateType;
+                res.SubType = fi.SubType;
                 res.ContentLength = fi.DeclaredSize;
                 res.FileID = fi.FileID;
                 res.Status = fi.Status;
