@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
+using ScannerManagementServiceLibrary;
 using Xunit;
 
 namespace ScannerManagementService.Tests
@@ -136,6 +137,15 @@ namespace ScannerManagementService.Tests
             Assert.False(File.Exists(ExportFolder + name));
             Assert.False(File.Exists(ExportFolder + "ScannerInfo.xml"));
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, "/Info/Scanner").StatusCode);
+        }
+
+        [Fact]
+        public void ExportWhileRunningIsForbidden()
+        {
+            ServiceFixture.SaveInfo(ExportFolder + "ScannerInfo.xml", new UpdateFileInfo { FileID = "202601010000000000", FileName = "202601010000000000.json", Status = 1, UpdateType = 1, SubType = 4 });
+
+            Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Get, "/Info/Scanner/File").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Delete, "/Info/Scanner").StatusCode);
         }
     }
 }

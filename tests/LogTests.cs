@@ -114,6 +114,15 @@ namespace ScannerManagementService.Tests
         }
 
         [Fact]
+        public void LogFileWhileBuildingIsForbidden()
+        {
+            ServiceFixture.SaveInfo(ServiceFixture.SmsFolder + "Maintenance/LogFileInfo.xml", new LogFileInfo { FileID = "202601010000000000", FileName = "202601010000000000.zip", Status = 1 });
+
+            Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Get, "/Log/File").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Delete, "/Log/File").StatusCode);
+        }
+
+        [Fact]
         public void TraceLogAppendsLinesUntilDisabled()
         {
             // SMSLog is made by the installation, like the rest of the SMS folder.

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Xml;
+using System.Xml.Serialization;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -36,7 +37,7 @@ namespace ScannerManagementService.Tests
             XmlDocument config = new XmlDocument();
             config.Load(ServiceFolder + "ScannerManagementService.exe.config");
             BaseAddress = config.SelectSingleNode("//appSettings/add[@key='BaseAddress']/@value").Value.TrimEnd('/');
-            WriteAppConfig("");
+            WriteAppConfig();
 
             m_UpdateManager = Start("mono", Quote(Path.Combine(Root, "stubs/UpdateManager/bin", Configuration, "net48/UpdateManager.exe")));
             m_UpdateManager.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (UpdateManagerOutput) UpdateManagerOutput.Add(e.Data); };
@@ -70,9 +71,19 @@ namespace ScannerManagementService.Tests
         }
 
         /// <summary>AppConfig.xml beside the service exe; a low free-space floor keeps uploads possible on a small disk.</summary>
-        public static void WriteAppConfig(string settings)
+        public static void WriteAppConfig(string settings = "<MaxFreeSpaceSize>1048576</MaxFreeSpaceSize>")
         {
-            File.WriteAllText(ServiceFolder + "AppConfig.xml", "<Appconfig><MaxFreeSpaceSize>1048576</MaxFreeSpaceSize>" + settings + "</Appconfig>");
+            File.WriteAllText(ServiceFolder + "AppConfig.xml", "<Appconfig>" + settings + "</Appconfig>");
+        }
+
+        /// <summary>Saves an info file as the service does, e.g. one that says a build is running.</summary>
+        public static void SaveInfo<T>(string path, T info)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (FileStream file = new FileStream(path, FileMode.Create))
+            {
+                new XmlSerializer(typeof(T)).Serialize(file, info);
+            }
         }
 
         /// <summary>Clears the data folders the tests use.</summary>
@@ -84,7 +95,7 @@ namespace ScannerManagementService.Tests
             }
             Directory.CreateDirectory(SmsFolder);
             File.Delete(SmsFolder + "ScannerMIBData.xml");
-            WriteAppConfig("");
+            WriteAppConfig();
         }
 
         public void Dispose()

@@ -70,12 +70,16 @@ namespace ScannerManagementService.Tests
         }
 
         [Fact]
-        public void CreateUpdateFileRefusesPastMaxUploadCount()
+        public void CreateUpdateFileRefusesPastLimits()
         {
-            ServiceFixture.WriteAppConfig("<MaxUploadCount>1</MaxUploadCount>");
+            ServiceFixture.WriteAppConfig("<MaxFreeSpaceSize>1048576</MaxFreeSpaceSize><MaxUploadCount>1</MaxUploadCount>");
             Json(HttpMethod.Put, "/Update?Type=2&SubType=0", Bytes(100), "application/zip");
 
             Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Put, "/Update?Type=2&SubType=0", Bytes(100), "application/zip").StatusCode);
+            Assert.Single(Directory.GetFiles(UpdateFolder, "*.zip"));
+
+            ServiceFixture.WriteAppConfig("<MaxFreeSpaceSize>" + long.MaxValue + "</MaxFreeSpaceSize>");
+            Assert.False(Send(HttpMethod.Put, "/Update?Type=2&SubType=0", Bytes(100), "application/zip").IsSuccessStatusCode);
             Assert.Single(Directory.GetFiles(UpdateFolder, "*.zip"));
         }
 
