@@ -55,7 +55,7 @@ namespace ScannerManagementService.Tests
         [Fact]
         public void GetInfoLeavesBadCounterAtDefaultAndLogsIt()
         {
-            InstallScanner(File.ReadAllText(ServiceFixture.Root + "stubs/ScannerMIBData.xml").Replace(">15230<", ">many<"));
+            InstallScanner(StandInMib.Replace(">15230<", ">many<"));
             JObject info = Json(HttpMethod.Get, "/Info");
 
             Assert.Equal(0L, (long)info["ceDeviceInfo"]["ceDvInfoScanCount"]);
@@ -88,7 +88,7 @@ namespace ScannerManagementService.Tests
             InstallScanner();
             Assert.Equal(3L, (long)Export(1, 9)["Status"]);
 
-            InstallScanner(File.ReadAllText(ServiceFixture.Root + "stubs/ScannerMIBData.xml").Replace(">SV-9000<", ">XX-1<"));
+            InstallScanner(StandInMib.Replace(">SV-9000<", ">XX-1<"));
             Assert.Equal(3L, (long)Export(1, 4)["Status"]);
         }
 

@@ -159,9 +159,15 @@ namespace ScannerManagementService.Tests
             throw new TimeoutException(path);
         }
 
+        /// <summary>The stand-in scanner's MIB data from stubs/.</summary>
+        protected static string StandInMib
+        {
+            get { return File.ReadAllText(ServiceFixture.Root + "stubs/ScannerMIBData.xml"); }
+        }
+
         protected static void InstallScanner(string mib = null)
         {
-            File.WriteAllText(ServiceFixture.SmsFolder + "ScannerMIBData.xml", mib ?? File.ReadAllText(ServiceFixture.Root + "stubs/ScannerMIBData.xml"));
+            File.WriteAllText(ServiceFixture.SmsFolder + "ScannerMIBData.xml", mib ?? StandInMib);
         }
     }
 }
