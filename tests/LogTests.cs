@@ -75,6 +75,29 @@ namespace ScannerManagementService.Tests
         }
 
         [Fact]
+        public void CreateLogFileRightAfterReadyBuildsAgain()
+        {
+            // Many copies keep the worker busy removing them after it has saved status 2; the info
+            // file is watched directly so the next request comes inside that window.
+            string many = ServiceFixture.SmsFolder + "Many/";
+            Directory.CreateDirectory(many);
+            for (int i = 0; i < 2000; i++) File.WriteAllText(many + i + ".txt", "x");
+            try
+            {
+                Json(HttpMethod.Put, "/Log/File");
+                string info = ServiceFixture.SmsFolder + "Maintenance/LogFileInfo.xml";
+                for (int i = 0; i < 1000000 && !File.ReadAllText(info).Contains("<Status>2</Status>"); i++) { }
+
+                Assert.Equal(1L, (long)Json(HttpMethod.Put, "/Log/File")["Status"]);
+                Assert.Equal(2L, (long)WaitDone("/Log")["Status"]);
+            }
+            finally
+            {
+                Directory.Delete(many, true);
+            }
+        }
+
+        [Fact]
         public void CreateLogFileWithoutScannerStillBuildsArchive()
         {
             Json(HttpMethod.Put, "/Log/File");

@@ -299,9 +299,9 @@ namespace ScannerManagementServiceLibrary
                 Info.Status = 1;
                 SaveInfoFile(DataInfoPath, Info);
 
-                // Join(1) waits at most 1 ms and is true only if the previous worker has finished,
-                // so a fresh Thread is made only then; a Thread object cannot be started twice.
-                if (LogCreateThread == null || LogCreateThread.Join(1) == true)
+                // The previous worker may still be removing its copies after saving status 2 or 3,
+                // so it is waited for; a Thread object cannot be started twice.
+                if (LogCreateThread == null || LogCreateThread.Join(Timeout.Infinite) == true)
                 {
                     LogCreateThread = new Thread(DoCreateLogFile);
                 }
