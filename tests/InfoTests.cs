@@ -104,10 +104,16 @@ namespace ScannerManagementService.Tests
             Assert.Equal(HttpStatusCode.OK, file.StatusCode);
             Assert.Equal(File.ReadAllBytes(ExportFolder + status["FileName"]), file.Content.ReadAsByteArrayAsync().Result);
             Assert.Equal("attachment; filename=" + status["FileName"], file.Content.Headers.GetValues("Content-Disposition").Single());
-            Assert.Equal("0-" + status["Size"] + "/" + status["Size"], file.Content.Headers.GetValues("Content-Range").Single());
+            Assert.Equal("0-" + ((long)status["Size"] - 1) + "/" + status["Size"], file.Content.Headers.GetValues("Content-Range").Single());
 
             HttpResponseMessage part = Send(HttpMethod.Get, "/Info/Scanner/File", null, null, "Range", "bytes=2-12");
             Assert.Equal("2-12/" + status["Size"], part.Content.Headers.GetValues("Content-Range").Single());
+            Assert.Equal(11, part.Content.ReadAsByteArrayAsync().Result.Length);
+
+            // an open range resumes to the end; a range past the end is refused, not zero-filled
+            byte[] whole = File.ReadAllBytes(ExportFolder + status["FileName"]);
+            Assert.Equal(whole.Skip(5).ToArray(), Send(HttpMethod.Get, "/Info/Scanner/File", null, null, "Range", "bytes=5-").Content.ReadAsByteArrayAsync().Result);
+            Assert.False(Send(HttpMethod.Get, "/Info/Scanner/File", null, null, "Range", "bytes=" + (whole.Length - 5) + "-" + (whole.Length + 5)).IsSuccessStatusCode);
         }
 
         [Fact]

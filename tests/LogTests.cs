@@ -114,8 +114,14 @@ namespace ScannerManagementService.Tests
             byte[] whole = Send(HttpMethod.Get, "/Log/File").Content.ReadAsByteArrayAsync().Result;
 
             HttpResponseMessage part = Send(HttpMethod.Get, "/Log/File", null, null, "Range", "bytes=10-50");
-            Assert.Equal(whole.Skip(10).Take(40).ToArray(), part.Content.ReadAsByteArrayAsync().Result);
+            Assert.Equal(whole.Skip(10).Take(41).ToArray(), part.Content.ReadAsByteArrayAsync().Result);
             Assert.Equal("10-50/" + (long)log["Size"], part.Content.Headers.GetValues("Content-Range").Single());
+
+            // an open range resumes to the end; a range past the end is refused, not zero-filled
+            HttpResponseMessage rest = Send(HttpMethod.Get, "/Log/File", null, null, "Range", "bytes=100-");
+            Assert.Equal(whole.Skip(100).ToArray(), rest.Content.ReadAsByteArrayAsync().Result);
+            Assert.Equal("100-" + (whole.Length - 1) + "/" + whole.Length, rest.Content.Headers.GetValues("Content-Range").Single());
+            Assert.False(Send(HttpMethod.Get, "/Log/File", null, null, "Range", "bytes=" + (whole.Length - 10) + "-" + (whole.Length + 20)).IsSuccessStatusCode);
         }
 
         [Fact]

@@ -220,10 +220,8 @@ namespace ScannerManagementServiceLibrary
                     throw new FileNotFoundException();
                 }
                 FileInfo logInfo = new FileInfo(LogPath);
-                // Each bound is checked on its own against the file length, so StartPos + Length
-                // can still exceed the file. The read loop then stops at end of file and leaves
-                // the tail zero-filled.
-                if (StartPos > logInfo.Length || Length > logInfo.Length)
+                // The range must end within the file, so the read never runs past end of file.
+                if (StartPos > logInfo.Length || StartPos + Length > logInfo.Length)
                 {
                     throw new InvalidDataException();
                 }

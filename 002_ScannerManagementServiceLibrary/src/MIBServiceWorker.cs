@@ -866,10 +866,10 @@ namespace ScannerManagementServiceLibrary
                 }
 
                 var fileInfo = new FileInfo(filePath);
-                // Each bound is checked only against the file length on its own. Length 0 means
-                // "read from StartPos to the end of the file".
+                // The range must end within the file. Length 0 means "read from StartPos to the
+                // end of the file".
                 if (StartPos > fileInfo.Length
-                    || (Length > (fileInfo.Length)))
+                    || (StartPos + Length > (fileInfo.Length)))
                 {
                     throw new InvalidDataException();
                 }

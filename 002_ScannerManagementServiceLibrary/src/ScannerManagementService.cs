@@ -147,7 +147,8 @@ namespace ScannerManagementServiceLibrary
                     string valueEnd = value.Substring(valueEndIndex + 1, value.Length - valueEndIndex - 1);
                     
                     offset = uint.Parse(valueOffset);
-                    end = uint.Parse(valueEnd);
+                    // The last byte is inclusive; an open range (bytes=100-) reads to the end.
+                    end = (valueEnd.Length == 0) ? offset : (long)uint.Parse(valueEnd) + 1;
                     
                     break;
                 }
@@ -183,7 +184,7 @@ namespace ScannerManagementServiceLibrary
             string valueLength = "attachment; filename=" + Info.FileName;
             WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Disposition", valueLength);
 
-            string valueData = offset.ToString() + "-" + (offset + stream.Length).ToString() + "/" + Info.Size.ToString();
+            string valueData = offset.ToString() + "-" + (offset + stream.Length - 1).ToString() + "/" + Info.Size.ToString();
             WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Range", valueData);
             
             return stream;
@@ -533,7 +534,8 @@ namespace ScannerManagementServiceLibrary
                     string valueEnd = value.Substring(valueEndIndex + 1, value.Length - valueEndIndex - 1);
 
                     offset = uint.Parse(valueOffset);
-                    end = uint.Parse(valueEnd);
+                    // The last byte is inclusive; an open range (bytes=100-) reads to the end.
+                    end = (valueEnd.Length == 0) ? offset : (long)uint.Parse(valueEnd) + 1;
 
                     break;
                 }
@@ -573,7 +575,7 @@ namespace ScannerManagementServiceLibrary
             string valueLength = "attachment; filename=" + Info.FileName;
             WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Disposition", valueLength);
 
-            string valueData = offset.ToString() + "-" + (offset + stream.Length).ToString() + "/" + Info.Size.ToString();
+            string valueData = offset.ToString() + "-" + (offset + stream.Length - 1).ToString() + "/" + Info.Size.ToString();
             WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Range", valueData);
 
             return stream;
