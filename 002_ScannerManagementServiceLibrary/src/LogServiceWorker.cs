@@ -536,6 +536,7 @@ namespace ScannerManagementServiceLibrary
         {
             string logFilePath = "";
             string commndFilePath = "";
+            Process Proc = null;
             try
             {
                 // check module file 
@@ -562,12 +563,12 @@ namespace ScannerManagementServiceLibrary
 
                 // Prepare Execute scanner module
                 string arg = string.Format("\"{0}\"", commndFilePath);
-                Process Proc = Process.Start(new ProcessStartInfo()
+                Proc = Process.Start(new ProcessStartInfo()
                 {
                     FileName = module,
                     Arguments = arg,
                 });
-                // Waits at most five minutes. The process is not killed on timeout, and the
+                // Waits at most five minutes. A process still running then is killed, and the
                 // archive is built anyway.
                 Proc.WaitForExit(300000); // wait 5 mins
 
@@ -597,6 +598,7 @@ namespace ScannerManagementServiceLibrary
                 }
                 else
                 {
+                    Proc.Kill();
                     m_LogInfo.WriteLog(String.Format("[SMSLIB] CollectLogFromScanner Process NOT Proc.HasExited"), RALROVAN_LOGTYPE.RALROVANLOG_DEBUG);
                 }
             }
@@ -618,6 +620,7 @@ namespace ScannerManagementServiceLibrary
                 {
                     File.Delete(commndFilePath);
                 }
+                Proc?.Dispose();
             }
         }
     }

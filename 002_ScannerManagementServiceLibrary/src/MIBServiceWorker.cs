@@ -574,6 +574,7 @@ namespace ScannerManagementServiceLibrary
         {
             string path = "";
             string cmdPath = "";
+            Process Proc = null;
             try
             {
 
@@ -647,16 +648,16 @@ namespace ScannerManagementServiceLibrary
                     WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile CmdFile NOT exists = {0}"
                                               , cmdPath), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
                 }
-                var Proc = Process.Start(new ProcessStartInfo { FileName = connectorPath, Arguments = arguments });
-                // Waits at most 300000 ms (5 minutes); a process still running after that is not
-                // killed here, and the export is only marked as Status 3.
+                Proc = Process.Start(new ProcessStartInfo { FileName = connectorPath, Arguments = arguments });
+                // Waits at most 300000 ms (5 minutes); a process still running after that is
+                // killed, and the export is marked as Status 3.
                 Proc.WaitForExit(300000);// exprire 5min.
                 // HasExited tells a finished process from one that timed out; only a finished run
                 // has its output read and its result checked.
                 if (Proc.HasExited == true)
                 {
-                    // Status 2 is set before the output is checked, so a run whose JSON has no
-                    // "result" member is still saved as 2.
+                    // Status 2 is set before the output is checked; a non-zero or missing "result"
+                    // turns it into 3.
                     info.Status = 2;
 
                     // The output path comes from the command-file builder; a run that left no
@@ -708,14 +709,16 @@ namespace ScannerManagementServiceLibrary
                     else
                     {
                         WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile [result] object dose not exist", System.Array.Empty<object>()), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
+                        info.Status = 3;
                     }
 
                     SaveInfoFile(DataInfoPath, info);
                 }
                 else
                 {
-                    // The helper is still running after the timeout, so the export is marked
-                    // failed.
+                    // The helper is still running after the timeout, so it is stopped and the
+                    // export is marked failed.
+                    Proc.Kill();
                     info.Status = 3;
                     SaveInfoFile(DataInfoPath, info);
                     WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile Process NOT Proc.HasExited", Array.Empty<object>()), RALROVAN_LOGTYPE.RALROVANLOG_DEBUG);
@@ -744,6 +747,7 @@ namespace ScannerManagementServiceLibrary
                 {
                     File.Delete(path);
                 }
+                Proc?.Dispose();
             }
         }
 
