@@ -95,6 +95,10 @@ namespace ScannerManagementService.Tests
             JObject exe = Json(HttpMethod.Post, "/Update/resumable", json, "application/json");
             Assert.Equal(exe["FileID"] + ".exe", (string)exe["FileName"]);
             Assert.Equal(2L, (long)exe["SubType"]);
+
+            // without ContentType the package is a .zip
+            JObject zip = Json(HttpMethod.Post, "/Update/resumable", Encoding.UTF8.GetBytes("{\"Length\":10,\"Type\":1,\"SubType\":2}"), "application/json");
+            Assert.Equal(zip["FileID"] + ".zip", (string)zip["FileName"]);
         }
 
         [Fact]

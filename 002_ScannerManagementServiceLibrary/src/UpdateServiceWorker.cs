@@ -248,12 +248,15 @@ namespace ScannerManagementServiceLibrary
                 {
                     System.Runtime.Serialization.Json.DataContractJsonSerializer ser = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(UpdateFileInformation));
                     fi = (UpdateFileInformation)ser.ReadObject(streamData);
+                    if (fi.Length == 0)
+                    {
+                        throw new InvalidDataException();    // アップロードファイルの指定が正しく無い
+                    }
                 }
 
                 string exeType = "application/octet-stream";
-                // If the JSON body has no ContentType, fi.ContentType is null and this line
-                // throws.
-                if (fi.ContentType.ToLowerInvariant() == exeType.ToLowerInvariant())
+                // A body without ContentType leaves it null and gets the ZIP default.
+                if (fi.ContentType != null && fi.ContentType.ToLowerInvariant() == exeType.ToLowerInvariant())
                 {
                     FileContentType = (long)ScannerManagementServiceLibrary.FileContentType.FILE_EXE;
                 }
