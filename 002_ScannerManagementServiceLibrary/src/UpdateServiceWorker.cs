@@ -357,9 +357,9 @@ namespace ScannerManagementServiceLibrary
                     string strLastByte = ContentRange.Substring(fpos + 1, spos - fpos - 1);
                     string strTotalSize = ContentRange.Substring(spos + 1, ContentRange.Length - spos - 1);
 
-                    startByte = (long)(UInt32.Parse(strStartByte));
-                    lastByte = (long)(UInt32.Parse(strLastByte));
-                    totalSize = (long)(UInt32.Parse(strTotalSize));
+                    startByte = long.Parse(strStartByte);
+                    lastByte = long.Parse(strLastByte);
+                    totalSize = long.Parse(strTotalSize);
 
                     // Only ordering is checked here; the body length is not compared with last -
                     // start + 1.
