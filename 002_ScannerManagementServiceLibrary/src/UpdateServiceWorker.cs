@@ -670,18 +670,26 @@ namespace ScannerManagementServiceLibrary
             return Count;
         }
 
+        // 最後に作成した更新ファイルID
+        private static long LastFileID = 0;
+        private static readonly object FileIDLock = new object();
+
         // 更新ファイルIDの作成
         private String CreateNewFileID()
         {
             // 更新ファイル名の作成
             DateTime dt = DateTime.Now;
             // The ID has 18 digits: yyyyMMddHHmmss followed by milliseconds padded to 4 digits,
-            // for example 201307051559320254. Two requests in the same millisecond get the same ID
-            // and overwrite each other's files.
+            // for example 201307051559320254. An ID made within the clock tick of the last one is
+            // moved past it, so two requests never share files.
             String strTemp = string.Format("{0:D4}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}{6:D4}"
                 , dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second, dt.Millisecond);
 
-            return strTemp;
+            lock (FileIDLock)
+            {
+                LastFileID = Math.Max(long.Parse(strTemp), LastFileID + 1);
+                return LastFileID.ToString();
+            }
         }
 
         // 更新情報ファイルフォルダ作成
