@@ -22,7 +22,7 @@ namespace ScannerManagementService.Tests
         public const string DriverLogFolder = "/usr/share/Selnevel Electronics/Scanner drivers/log/";
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../"));
         public static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-        public static readonly string ServiceFolder = Path.Combine(Root, "001_ScannerManagementService/bin", Configuration, "net48/");
+        public static readonly string ServiceFolder = Path.Combine(Root, "ScannerManagementService/bin", Configuration, "net48/");
 
         public readonly string BaseAddress;
         public readonly HttpClient Client = new HttpClient();
