@@ -17,7 +17,7 @@ namespace ScannerManagementServiceLibrary
     /// </summary>
     internal class MIBServiceWorker
     {
-        private Thread LogCreateThread;
+        private Thread SettingCreateThread;
 
         public RalroVanLog TraceLog { get; set; }
         private void WriteLog(string lpszMessage, RALROVAN_LOGTYPE dwFlags)
@@ -535,26 +535,26 @@ namespace ScannerManagementServiceLibrary
                 // The info file is saved with Status 1 before the worker starts. The worker reads
                 // its FileID, FileName and types from this file, so it must be written first.
                 info.FileID = CreateNewFileID();
-                info.FileName = CreateSettngFileName(info.FileID, SubType);
+                info.FileName = CreateSettingFileName(info.FileID, SubType);
                 info.Status = 1;
                 info.UpdateType = Type;
                 info.SubType = SubType;
                 SaveInfoFile(DataInfoPath, info);
                 // A worker thread that has finished (Join(1) returns true within 1 ms) is
                 // replaced, because a Thread object cannot be started twice.
-                if (LogCreateThread == null || (true == LogCreateThread.Join(1)))
+                if (SettingCreateThread == null || (true == SettingCreateThread.Join(1)))
                 {
-                    LogCreateThread = new Thread(new ThreadStart(DoCreateLogFile));
+                    SettingCreateThread = new Thread(new ThreadStart(DoCreateSettingFile));
                 }
-                if (LogCreateThread.IsAlive == true)
+                if (SettingCreateThread.IsAlive == true)
                 {
                     result.Status = 1;
                 }
 
                 // As a background thread, the worker does not keep the process alive when the
                 // service stops.
-                LogCreateThread.IsBackground = true;
-                LogCreateThread.Start();
+                SettingCreateThread.IsBackground = true;
+                SettingCreateThread.Start();
                 result.Status = 1;
             }
             catch (Exception e)
@@ -570,7 +570,7 @@ namespace ScannerManagementServiceLibrary
         //--------------------------------------------------------------------------
         // SettingFile作成
         //--------------------------------------------------------------------------
-        private void DoCreateLogFile()
+        private void DoCreateSettingFile()
         {
             string path = "";
             string cmdPath = "";
@@ -805,7 +805,7 @@ namespace ScannerManagementServiceLibrary
                 }
                 var info = LoadInfoFile(DataInfoPath);
                 // The path is rebuilt from FileID and SubType instead of using the stored
-                // FileName. Both give the same name because both come from CreateSettngFileName.
+                // FileName. Both give the same name because both come from CreateSettingFileName.
                 string filePath = CreateSettingFilePath(info.FileID, info.SubType);
                 // A missing settings file is not an error here; size 0 and empty dates are
                 // reported, so a caller can still see a Status 3 result.
@@ -926,7 +926,7 @@ namespace ScannerManagementServiceLibrary
                                  dt.Year, dt.Month, dt.Day,
                                  dt.Hour, dt.Minute, dt.Second, dt.Millisecond);
         }
-        private string CreateSettngFileName(string FileID, long SubType)
+        private string CreateSettingFileName(string FileID, long SubType)
         {
             var extension = ".json";
             // SubType 6 (push-job settings) is exported as a zip file; every other SubType uses
@@ -939,7 +939,7 @@ namespace ScannerManagementServiceLibrary
         }
         private string CreateSettingFilePath(string FileID, long SubType)
         {
-            return DataFolder + CreateSettngFileName(FileID, SubType);
+            return DataFolder + CreateSettingFileName(FileID, SubType);
         }
 
         //--------------------------------------------------------------------------
