@@ -16,7 +16,7 @@ namespace ScannerManagementServiceLibrary
         /// </summary>
         [OperationContract]
         [WebGet(UriTemplate = "Info")]
-        Stream GeScannerInfo();
+        Stream GetScannerInfo();
 
         /// <summary>
         /// スキャナの設定ファイルの生成

@@ -129,12 +129,12 @@ namespace ScannerManagementServiceLibrary
                 int pathCnt = m_LogInfo.RalroVanGetLogPath(szFilePath, szFilePath.Length);
                 // pathCnt - 1 removes the trailing NUL. If pathCnt is 0, the length becomes -1 and
                 // GetString throws.
-                string ralroVanLogFilePath16 = System.Text.Encoding.Default.GetString(szFilePath, 0, pathCnt - 1);
+                string logSettingFilePath = System.Text.Encoding.Default.GetString(szFilePath, 0, pathCnt - 1);
 
-                ralroVanLogFilePath16 = ralroVanLogFilePath16 + "\\logsetting.ini";
+                logSettingFilePath = logSettingFilePath + "\\logsetting.ini";
                 // 10 is the default when the key is missing; it maps to neither known mode, so the
                 // result is UNKNOWN.
-                RALROVAN_LOGMODE logMode = (RALROVAN_LOGMODE)inifile_RW.GetPrivateProfileInt("Log", "Mode", 10, ralroVanLogFilePath16);
+                RALROVAN_LOGMODE logMode = (RALROVAN_LOGMODE)inifile_RW.GetPrivateProfileInt("Log", "Mode", 10, logSettingFilePath);
                 switch (logMode)
                 {
                     case RALROVAN_LOGMODE.RALROVANLOGMODE_STANDARD:
@@ -535,7 +535,7 @@ namespace ScannerManagementServiceLibrary
         private void CollectLogFromScanner(string FileID)
         {
             string logFilePath = "";
-            string commndFilePath = "";
+            string commandFilePath = "";
             Process Proc = null;
             try
             {
@@ -559,10 +559,10 @@ namespace ScannerManagementServiceLibrary
                     }
                 }
 
-                commndFilePath = UtilityScannerConnector.CreateLogExportCommandFile(FileID, Name, ref logFilePath);
+                commandFilePath = UtilityScannerConnector.CreateLogExportCommandFile(FileID, Name, ref logFilePath);
 
                 // Prepare Execute scanner module
-                string arg = string.Format("\"{0}\"", commndFilePath);
+                string arg = string.Format("\"{0}\"", commandFilePath);
                 Proc = Process.Start(new ProcessStartInfo()
                 {
                     FileName = module,
@@ -616,9 +616,9 @@ namespace ScannerManagementServiceLibrary
             {
                 // The command file is deleted even when collection fails; an empty path makes
                 // File.Exists false.
-                if (File.Exists(commndFilePath))
+                if (File.Exists(commandFilePath))
                 {
-                    File.Delete(commndFilePath);
+                    File.Delete(commandFilePath);
                 }
                 Proc?.Dispose();
             }

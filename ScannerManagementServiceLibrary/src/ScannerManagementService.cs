@@ -181,11 +181,11 @@ namespace ScannerManagementServiceLibrary
             WebOperationContext.Current.OutgoingResponse.ContentType = "application/octet-stream";
             WebOperationContext.Current.OutgoingResponse.ContentLength = stream.Length;
 
-            string valueLength = "attachment; filename=" + Info.FileName;
-            WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Disposition", valueLength);
+            string valueDisposition = "attachment; filename=" + Info.FileName;
+            WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Disposition", valueDisposition);
 
-            string valueData = offset.ToString() + "-" + (offset + stream.Length - 1).ToString() + "/" + Info.Size.ToString();
-            WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Range", valueData);
+            string valueRange = offset.ToString() + "-" + (offset + stream.Length - 1).ToString() + "/" + Info.Size.ToString();
+            WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Range", valueRange);
             
             return stream;
         }
@@ -276,15 +276,15 @@ namespace ScannerManagementServiceLibrary
 
                 string ContentType = GetHeaderValue(WebOperationContext.Current.IncomingRequest, ContentTypeName);
 
-                UpdateInformation CreateChunkedUpdateFile = m_UpdateWorker.CreateChunkedUpdateFile(ContentType, streamData);
+                UpdateInformation UploadInfo = m_UpdateWorker.CreateChunkedUpdateFile(ContentType, streamData);
 
                 int ResFormat = CheckFormat(WebOperationContext.Current.IncomingRequest);
                 WebOperationContext.Current.OutgoingResponse.ContentType = MimeType[ResFormat];
-                string requestUri = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri?.ToString() + "/" + CreateChunkedUpdateFile.FileID;
+                string requestUri = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri?.ToString() + "/" + UploadInfo.FileID;
                 
                 WebOperationContext.Current.OutgoingResponse.Headers.Set("LOCATION", requestUri);
                
-                return ReturnValueEncoder(ResFormat, typeof(UpdateInformation), CreateChunkedUpdateFile);
+                return ReturnValueEncoder(ResFormat, typeof(UpdateInformation), UploadInfo);
             }
             catch (UnauthorizedAccessException ex)
             {
@@ -404,7 +404,7 @@ namespace ScannerManagementServiceLibrary
             return null;
         }
 
-        public Stream GeScannerInfo()
+        public Stream GetScannerInfo()
         {
             try
             {
@@ -572,11 +572,11 @@ namespace ScannerManagementServiceLibrary
             WebOperationContext.Current.OutgoingResponse.ContentType = "application/octet-stream";
             WebOperationContext.Current.OutgoingResponse.ContentLength = stream.Length;
 
-            string valueLength = "attachment; filename=" + Info.FileName;
-            WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Disposition", valueLength);
+            string valueDisposition = "attachment; filename=" + Info.FileName;
+            WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Disposition", valueDisposition);
 
-            string valueData = offset.ToString() + "-" + (offset + stream.Length - 1).ToString() + "/" + Info.Size.ToString();
-            WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Range", valueData);
+            string valueRange = offset.ToString() + "-" + (offset + stream.Length - 1).ToString() + "/" + Info.Size.ToString();
+            WebOperationContext.Current.OutgoingResponse.Headers.Set("Content-Range", valueRange);
 
             return stream;
         }

@@ -46,14 +46,14 @@ namespace ScannerManagementServiceLibrary
             {
                 //  %PROGRAMDATA% (NOT %ProgramData%)
                 //  CSIDL_COMMON_APPDATA (35)
-                string strPath1 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                string logFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 // Makes sure exactly one separator comes before the fixed subfolder.
-                if (!strPath1.EndsWith(@"\"))
+                if (!logFolder.EndsWith(@"\"))
                 {
-                    strPath1 += @"\";
+                    logFolder += @"\";
                 }
-                strPath1 += @"Selnevel Electronics\SMS\SMSLog\";
-                return strPath1;
+                logFolder += @"Selnevel Electronics\SMS\SMSLog\";
+                return logFolder;
             }
         }
 

@@ -29,7 +29,7 @@ namespace ScannerManagementServiceLibrary
         // 更新通知
         //   FileID：更新情報ファイルID
         //******************************************
-        public void SendUupdateInfo(String FileID)
+        public void SendUpdateInfo(String FileID)
         {
             // Opens a client on the local machine for the pipe named by PipeName; every failure,
             // including a 3-second connect timeout, is swallowed, so a missed notification is

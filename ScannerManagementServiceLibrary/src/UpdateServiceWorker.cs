@@ -337,7 +337,7 @@ namespace ScannerManagementServiceLibrary
         //******************************************
         // 大容量ファイルアップロード PUTインタフェース
         //******************************************
-        public UpdateInformation UploadUpdateFile(string ContentRange, System.IO.Stream streamData, string FileID, long FileContetType)
+        public UpdateInformation UploadUpdateFile(string ContentRange, System.IO.Stream streamData, string FileID, long FileContentType)
         {
             UpdateInformation ui = new UpdateInformation();
 
@@ -375,7 +375,7 @@ namespace ScannerManagementServiceLibrary
                 }
 
                 //-- 該当アップロードファイルを取得
-                string strFilePath = UploadFilePath(FileID, FileContetType);
+                string strFilePath = UploadFilePath(FileID, FileContentType);
                 string xmlFilePath = UploadInfoFilePath(FileID);
                 if ((File.Exists(strFilePath) == false) || (File.Exists(xmlFilePath) == false))
                 {
@@ -443,7 +443,7 @@ namespace ScannerManagementServiceLibrary
                     NotifyToUpdateMgr(FileID);
                 }
 
-                ui.FileName = UploadFileName(FileID, FileContetType);
+                ui.FileName = UploadFileName(FileID, FileContentType);
                 ui.UpdateType = fi.UpdateType;
                 ui.SubType = fi.SubType;
                 ui.Size = fe.Length;
@@ -805,7 +805,7 @@ namespace ScannerManagementServiceLibrary
         private void NotifyToUpdateMgr(string FileID)
         {
             UpdateConnectClient pipe = new UpdateConnectClient();
-            pipe.SendUupdateInfo(FileID);
+            pipe.SendUpdateInfo(FileID);
         }
 
         // 更新ファイルが存在するかを調査、存在するなら存在するパスを返す。両方とも存在したらEXEを返す

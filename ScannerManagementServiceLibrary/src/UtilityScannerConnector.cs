@@ -142,18 +142,18 @@ namespace ScannerManagementServiceLibrary
             try
             {
                 // 出力ファイル名生成
-                string logfilename = string.Format("{0}_ScannerLog_{1}.zip", Model, FileID);
+                string scannerLogFileName = string.Format("{0}_ScannerLog_{1}.zip", Model, FileID);
 
                 // Model and FileID end up in file names; FolderFilePath rejects values that would
                 // leave the log folder.
-                string logfilepath = FolderFilePath(Path.Combine(
+                string scannerLogFilePath = FolderFilePath(Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     @"Selnevel Electronics\Scanner drivers\log"),
-                    logfilename);
+                    scannerLogFileName);
 
                 // 既存のファイルは削除しておく
-                if (File.Exists(logfilepath))
-                    File.Delete(logfilepath);
+                if (File.Exists(scannerLogFilePath))
+                    File.Delete(scannerLogFilePath);
 
                 // 戻るファイルも削除
                 logFilePath = FolderFilePath(Path.Combine(
@@ -168,10 +168,10 @@ namespace ScannerManagementServiceLibrary
 
 
                 // JSONオブジェクト生成
-                JObject res2 = new JObject(
+                JObject commandJson = new JObject(
                     new JProperty("Model", Model),
                     new JProperty("Operation", "Get-ScannerLog"),
-                    new JProperty("DataFile", logfilepath),                     // ユーティリティのファイル取得先
+                    new JProperty("DataFile", scannerLogFilePath),                     // ユーティリティのファイル取得先
                     new JProperty("ResultFile", logFilePath));      // ユーティリティのファイル取得結果通知先
 
                 // 渡しファイル名生成
@@ -183,7 +183,7 @@ namespace ScannerManagementServiceLibrary
                 if (File.Exists(res))
                     File.Delete(res);
 
-                System.IO.File.WriteAllText(res, res2.ToString(), Encoding.Unicode);
+                System.IO.File.WriteAllText(res, commandJson.ToString(), Encoding.Unicode);
             }
             catch (Exception)
             {
@@ -221,7 +221,7 @@ namespace ScannerManagementServiceLibrary
                     File.Delete(logFilePath);
 
                 // JSONオブジェクト生成
-                JObject res2 = new JObject(
+                JObject commandJson = new JObject(
                     new JProperty("Model", Model),
                     new JProperty("Operation", Command),            // Export/Import
                     new JProperty("DataFile", SettingFilePath),     // 生成したファイルパス
@@ -233,10 +233,10 @@ namespace ScannerManagementServiceLibrary
                 if (File.Exists(res))
                     File.Delete(res);
 
-                System.IO.File.WriteAllText(res, res2.ToString(), Encoding.Unicode);
+                System.IO.File.WriteAllText(res, commandJson.ToString(), Encoding.Unicode);
 
                 // Debuglog is set only when the file was written successfully.
-                Debuglog = res2.ToString();
+                Debuglog = commandJson.ToString();
             }
             catch (Exception)
             {
