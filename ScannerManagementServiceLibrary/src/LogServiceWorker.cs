@@ -416,7 +416,7 @@ namespace ScannerManagementServiceLibrary
             DateTime Timestamp = DateTime.Now;
             // Timestamp ID, for example 2024-01-02 03:04:05.067 becomes 202401020304050067; IDs
             // made in the same millisecond collide.
-            string FileID = string.Format("{0:D4}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}{6:D4}",
+            return string.Format("{0:D4}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}{6:D4}",
                 Timestamp.Year,
                 Timestamp.Month,
                 Timestamp.Day,
@@ -424,13 +424,11 @@ namespace ScannerManagementServiceLibrary
                 Timestamp.Minute,
                 Timestamp.Second,
                 Timestamp.Millisecond);
-            return FileID;
         }
 
         private string CreateLogFileName(string FileID)
         {
-            string FileName = FileID + ".zip";
-            return FileName;
+            return FileID + ".zip";
         }
         private string CreateLogFilePath(string FileID)
         {
@@ -461,8 +459,7 @@ namespace ScannerManagementServiceLibrary
                     XmlSerializer Ser = new XmlSerializer(typeof(LogFileInfo));
                     using (FileStream InfoFile = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        LogFileInfo result = (LogFileInfo)Ser.Deserialize(InfoFile);//ファイルから読み込む
-                        return result;
+                        return (LogFileInfo)Ser.Deserialize(InfoFile);//ファイルから読み込む
                     }
                 }
             }

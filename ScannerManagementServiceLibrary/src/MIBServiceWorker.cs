@@ -4,7 +4,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Diagnostics;
 using System.Threading;
-using ScannerManagementServiceLibrary;
 using Newtonsoft.Json.Linq;
 using System.Text;
 using Newtonsoft.Json;
@@ -664,8 +663,7 @@ namespace ScannerManagementServiceLibrary
                     // result file counts as a failure.
                     if (File.Exists(path) == false)
                     {
-                        WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile logFilePath Not exists"
-                                , System.Array.Empty<object>()), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
+                        WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile logFilePath Not exists"), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
                         throw new InvalidOperationException();
                     }
 
@@ -708,7 +706,7 @@ namespace ScannerManagementServiceLibrary
                     }
                     else
                     {
-                        WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile [result] object dose not exist", System.Array.Empty<object>()), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
+                        WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile [result] object dose not exist"), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
                         info.Status = 3;
                     }
 
@@ -721,7 +719,7 @@ namespace ScannerManagementServiceLibrary
                     Proc.Kill();
                     info.Status = 3;
                     SaveInfoFile(DataInfoPath, info);
-                    WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile Process NOT Proc.HasExited", Array.Empty<object>()), RALROVAN_LOGTYPE.RALROVANLOG_DEBUG);
+                    WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile Process NOT Proc.HasExited"), RALROVAN_LOGTYPE.RALROVANLOG_DEBUG);
                 }
             }
             catch (Exception e)
@@ -901,9 +899,7 @@ namespace ScannerManagementServiceLibrary
                         p += n;
                     }
 
-                    var memoryStream = new MemoryStream(data);
-
-                    return memoryStream;
+                    return new MemoryStream(data);
                 }
             }
             catch (Exception e)

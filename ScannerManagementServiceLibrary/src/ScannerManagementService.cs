@@ -618,8 +618,7 @@ namespace ScannerManagementServiceLibrary
             {
                 if (request.Headers.GetKey(i).ToLowerInvariant() == Name.ToLowerInvariant())
                 {
-                    string value = request.Headers.Get(i);
-                    return value;
+                    return request.Headers.Get(i);
                 }
             }
 
@@ -639,7 +638,6 @@ namespace ScannerManagementServiceLibrary
                 {
                     dcs.WriteObject(xiw, graph);
                     xiw.Flush();
-                    System.Text.Encoding.UTF8.GetString(stream.ToArray(), 0, (int)stream.Length);
                 }
             }
             else

@@ -64,7 +64,7 @@ namespace ScannerManagementServiceLibrary
                     // #ファイル名：更新情報ファイル名
                     //----------------------------------------
 
-                    Array.Copy(BitConverter.GetBytes((UInt64)0x00008001), 0, SendMessage, 0, 4);        // メッセージID
+                    Array.Copy(BitConverter.GetBytes(0x00008001), 0, SendMessage, 0, 4);        // メッセージID
                     // The message is a fixed 64-byte block: 4 bytes of message ID, 4 bytes of
                     // character count, then UTF-16 name bytes from offset 8. That leaves 56 bytes,
                     // or 28 characters; a 16-digit ID from CreateNewFileID takes 32 bytes and

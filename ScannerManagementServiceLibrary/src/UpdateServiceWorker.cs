@@ -208,8 +208,7 @@ namespace ScannerManagementServiceLibrary
                 if (ContentsType.ToLowerInvariant() == xmlType.ToLowerInvariant())
                 {
                     fi = new UpdateFileInformation();
-                    string xmlString;
-                    xmlString = new System.IO.StreamReader(streamData).ReadToEnd();
+                    string xmlString = new System.IO.StreamReader(streamData).ReadToEnd();
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(xmlString);
 
@@ -709,10 +708,8 @@ namespace ScannerManagementServiceLibrary
         {
             try
             {
-                XmlSerializer serialize;
-
                 // xmlファイル作成
-                serialize = new XmlSerializer(typeof(UpdateFileInfo));
+                XmlSerializer serialize = new XmlSerializer(typeof(UpdateFileInfo));
                 // FileMode.Create truncates the previous info file. The stream is not in a using
                 // block, so if serialization throws, the handle is left open until collection.
                 FileStream fs = new FileStream(FilePath, FileMode.Create);
@@ -732,15 +729,11 @@ namespace ScannerManagementServiceLibrary
             {
                 if (File.Exists(FilePath))
                 {
-                    XmlSerializer serialize;
-
-                    serialize = new XmlSerializer(typeof(UpdateFileInfo));
-                    UpdateFileInfo fi;
+                    XmlSerializer serialize = new XmlSerializer(typeof(UpdateFileInfo));
                     using (FileStream fsr = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        fi = (UpdateFileInfo)serialize.Deserialize(fsr);
+                        return (UpdateFileInfo)serialize.Deserialize(fsr);
                     }
-                    return fi;
                 }
             }
             catch(Exception ex)

@@ -177,7 +177,7 @@ namespace ScannerManagementServiceLibrary
                 // 渡しファイル名生成
                 res = FolderFilePath(
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                string.Format("{0}", "Selnevel Electronics\\SMS")),    //SMSフォルダ
+                                "Selnevel Electronics\\SMS"),    //SMSフォルダ
                     string.Format("{0}.json", FileID));
 
                 if (File.Exists(res))
@@ -210,7 +210,7 @@ namespace ScannerManagementServiceLibrary
             {
                 // SMSフォルダ名
                 string SMSFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                string.Format("{0}", "Selnevel Electronics\\SMS"));    //SMSフォルダ
+                                "Selnevel Electronics\\SMS");    //SMSフォルダ
 
                 // 戻るファイル削除
                 logFilePath = FolderFilePath(
@@ -259,7 +259,7 @@ namespace ScannerManagementServiceLibrary
             try
             {
                 // SubID - 100 が言語番号
-                long lang = SubID - (long)100;
+                long lang = SubID - 100;
                 switch (lang)
                 {
                     case 0: res = "Get-Localize-en"; break;
