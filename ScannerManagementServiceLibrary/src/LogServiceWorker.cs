@@ -84,7 +84,7 @@ namespace ScannerManagementServiceLibrary
                     Token.FileName = "";
                     Token.Size = 0;
                     Token.TimeCreated = "";
-                    Token.Status = 0;
+                    Token.Status = (long)LOGSTATUS.WAITE;
                     return Token;
                 }
                 LogFileInfo Info = LoadInfoFile(DataInfoPath);
@@ -104,7 +104,7 @@ namespace ScannerManagementServiceLibrary
                     Token.FileName = "";
                     Token.Size = 0;
                     Token.TimeCreated = "";
-                    Token.Status = 0;
+                    Token.Status = (long)LOGSTATUS.WAITE;
                 }
                 return Token;
             }
@@ -132,9 +132,8 @@ namespace ScannerManagementServiceLibrary
                 string logSettingFilePath = System.Text.Encoding.Default.GetString(szFilePath, 0, pathCnt - 1);
 
                 logSettingFilePath = logSettingFilePath + "\\logsetting.ini";
-                // 10 is the default when the key is missing; it maps to neither known mode, so the
-                // result is UNKNOWN.
-                RALROVAN_LOGMODE logMode = (RALROVAN_LOGMODE)inifile_RW.GetPrivateProfileInt("Log", "Mode", 10, logSettingFilePath);
+                // A missing key reads as the standard mode.
+                RALROVAN_LOGMODE logMode = (RALROVAN_LOGMODE)inifile_RW.GetPrivateProfileInt("Log", "Mode", (int)RALROVAN_LOGMODE.RALROVANLOGMODE_STANDARD, logSettingFilePath);
                 switch (logMode)
                 {
                     case RALROVAN_LOGMODE.RALROVANLOGMODE_STANDARD:
@@ -209,7 +208,7 @@ namespace ScannerManagementServiceLibrary
                 LogFileInfo Info = LoadInfoFile(DataInfoPath);
                 // Status 1 means an archive is still being built; reading it now would return a
                 // partial file.
-                if (Info.Status == 1)
+                if (Info.Status == (long)LOGSTATUS.CORECTTING)
                 {
                     throw new UnauthorizedAccessException();
                 }
@@ -276,7 +275,7 @@ namespace ScannerManagementServiceLibrary
                 if (File.Exists(DataInfoPath))
                 {
                     Info = LoadInfoFile(DataInfoPath);
-                    if (Info.Status == 1)
+                    if (Info.Status == (long)LOGSTATUS.CORECTTING)
                     {
                         throw new UnauthorizedAccessException();
                     }
@@ -294,7 +293,7 @@ namespace ScannerManagementServiceLibrary
                 Info.FileName = CreateLogFileName(Info.FileID);
                 // Status 1 is saved before the thread starts; this blocks reads and deletes until
                 // the thread saves 2 or 3.
-                Info.Status = 1;
+                Info.Status = (long)LOGSTATUS.CORECTTING;
                 SaveInfoFile(DataInfoPath, Info);
 
                 // The previous worker may still be removing its copies after saving status 2 or 3,
@@ -305,11 +304,11 @@ namespace ScannerManagementServiceLibrary
                 }
                 if (LogCreateThread.IsAlive == true)
                 {
-                    Status.Status = 1;
+                    Status.Status = (long)LOGSTATUS.CORECTTING;
                 }
                 LogCreateThread.IsBackground = true;
                 LogCreateThread.Start();
-                Status.Status = 1;
+                Status.Status = (long)LOGSTATUS.CORECTTING;
             }
             catch (Exception e)
             {
@@ -346,7 +345,7 @@ namespace ScannerManagementServiceLibrary
                 m_LogInfo.RalroVanOutputAllInformationS(ref OutInfo);
                 // Status 2 is saved only after the native call returns, so readers never see a
                 // ready state for an archive still being written.
-                Info.Status = 2;
+                Info.Status = (long)LOGSTATUS.DONE;
                 SaveInfoFile(DataInfoPath, Info);
 
                 // Copies placed in the driver log folder are removed after archiving so they are
@@ -368,7 +367,7 @@ namespace ScannerManagementServiceLibrary
                 // The failure is recorded as status 3, so CreateLogFile can be called again;
                 // status 1 would block it.
                 LogFileInfo Info = LoadInfoFile(DataInfoPath);
-                Info.Status = 3;
+                Info.Status = (long)LOGSTATUS.FAIELD;
                 SaveInfoFile(DataInfoPath, Info);
             }
 
@@ -384,7 +383,7 @@ namespace ScannerManagementServiceLibrary
                     LogFileInfo Info = LoadInfoFile(DataInfoPath);
                     // Deleting while a build runs is refused because the worker would recreate the
                     // info file.
-                    if (Info.Status == 1)
+                    if (Info.Status == (long)LOGSTATUS.CORECTTING)
                     {
                         throw new UnauthorizedAccessException();
                     }

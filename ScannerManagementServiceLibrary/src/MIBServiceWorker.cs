@@ -518,7 +518,7 @@ namespace ScannerManagementServiceLibrary
                     info = LoadInfoFile(DataInfoPath);
                     // Status 1 means an export is still running, so a new request is refused
                     // rather than deleting the file the worker is writing.
-                    if (info.Status == 1)
+                    if (info.Status == (long)LOGSTATUS.CORECTTING)
                     {
                         throw new UnauthorizedAccessException();
                     }
@@ -535,7 +535,7 @@ namespace ScannerManagementServiceLibrary
                 // its FileID, FileName and types from this file, so it must be written first.
                 info.FileID = CreateNewFileID();
                 info.FileName = CreateSettingFileName(info.FileID, SubType);
-                info.Status = 1;
+                info.Status = (long)LOGSTATUS.CORECTTING;
                 info.UpdateType = Type;
                 info.SubType = SubType;
                 SaveInfoFile(DataInfoPath, info);
@@ -547,14 +547,14 @@ namespace ScannerManagementServiceLibrary
                 }
                 if (SettingCreateThread.IsAlive == true)
                 {
-                    result.Status = 1;
+                    result.Status = (long)LOGSTATUS.CORECTTING;
                 }
 
                 // As a background thread, the worker does not keep the process alive when the
                 // service stops.
                 SettingCreateThread.IsBackground = true;
                 SettingCreateThread.Start();
-                result.Status = 1;
+                result.Status = (long)LOGSTATUS.CORECTTING;
             }
             catch (Exception e)
             {
@@ -657,7 +657,7 @@ namespace ScannerManagementServiceLibrary
                 {
                     // Status 2 is set before the output is checked; a non-zero or missing "result"
                     // turns it into 3.
-                    info.Status = 2;
+                    info.Status = (long)LOGSTATUS.DONE;
 
                     // The output path comes from the command-file builder; a run that left no
                     // result file counts as a failure.
@@ -683,7 +683,7 @@ namespace ScannerManagementServiceLibrary
 
                         if (result != 0)
                         {
-                            info.Status = 3;
+                            info.Status = (long)LOGSTATUS.FAIELD;
 
                             // Reading the description only adds to the log, so an error here is
                             // swallowed and cannot undo the Status 3 already set.
@@ -707,7 +707,7 @@ namespace ScannerManagementServiceLibrary
                     else
                     {
                         WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile [result] object dose not exist"), RALROVAN_LOGTYPE.RALROVANLOG_ERROR);
-                        info.Status = 3;
+                        info.Status = (long)LOGSTATUS.FAIELD;
                     }
 
                     SaveInfoFile(DataInfoPath, info);
@@ -717,7 +717,7 @@ namespace ScannerManagementServiceLibrary
                     // The helper is still running after the timeout, so it is stopped and the
                     // export is marked failed.
                     Proc.Kill();
-                    info.Status = 3;
+                    info.Status = (long)LOGSTATUS.FAIELD;
                     SaveInfoFile(DataInfoPath, info);
                     WriteLog(string.Format(@"[SMSLIB] DoCreateLogFile Process NOT Proc.HasExited"), RALROVAN_LOGTYPE.RALROVANLOG_DEBUG);
                 }
@@ -730,7 +730,7 @@ namespace ScannerManagementServiceLibrary
                 // have happened before that copy was loaded. If the info file is gone, this reload
                 // returns null and the next line throws out of the worker thread.
                 var info = LoadInfoFile(DataInfoPath);
-                info.Status = 3;
+                info.Status = (long)LOGSTATUS.FAIELD;
                 SaveInfoFile(DataInfoPath, info);
             }
             finally
@@ -763,7 +763,7 @@ namespace ScannerManagementServiceLibrary
                 var info = LoadInfoFile(DataInfoPath);
                 // A running export (Status 1) cannot be deleted. Finished (2) and failed (3)
                 // exports can be.
-                if (info.Status == 1)
+                if (info.Status == (long)LOGSTATUS.CORECTTING)
                 {
                     throw new UnauthorizedAccessException();
                 }
@@ -856,7 +856,7 @@ namespace ScannerManagementServiceLibrary
 
                 // Status 1 means the file may still be half written by the helper, so reading it
                 // is refused.
-                if (info.Status == 1)
+                if (info.Status == (long)LOGSTATUS.CORECTTING)
                 {
                     throw new UnauthorizedAccessException();
                 }

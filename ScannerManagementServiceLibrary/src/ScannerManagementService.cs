@@ -654,14 +654,14 @@ namespace ScannerManagementServiceLibrary
         {
             string value = GetHeaderValue(WebOperationContext.Current.IncomingRequest, ContentTypeName);
 
-            long ContentType = 0;
+            long ContentType = (long)FileContentType.FILE_ZIP;
             if (value != null && value.ToLowerInvariant() == "application/octet-stream")
             {
-                ContentType = 1;
+                ContentType = (long)FileContentType.FILE_EXE;
             }
             else
             {
-                ContentType = 0;
+                ContentType = (long)FileContentType.FILE_ZIP;
             }
             return ContentType;
         }

@@ -142,7 +142,7 @@ namespace ScannerManagementServiceLibrary
                 // upload is always complete as written.
                 fi.DeclaredSize = f.Length;
                 fi.FileID = FileID;
-                fi.Status = 2;   // ２：通信完了
+                fi.Status = (long)UPDATESTATUS.UPLOADED;   // ２：通信完了
                 fi.UpdateType = Type;
                 fi.SubType = SubType;
 
@@ -297,7 +297,7 @@ namespace ScannerManagementServiceLibrary
                 fiu.FileID = FileID;
                 // Status 1 is the only state in which UploadUpdateFile will accept data for this
                 // ID.
-                fiu.Status = 1;     // 1:通信中
+                fiu.Status = (long)UPDATESTATUS.UPLOADING;     // 1:通信中
                 fiu.UpdateType = fi.Type;
                 fiu.SubType = fi.SubType;
 
@@ -384,7 +384,7 @@ namespace ScannerManagementServiceLibrary
                 // 更新情報ファイルを取得
                 UpdateFileInfo fi = LoadInfoFile(xmlFilePath);
 
-                if (fi.Status != 1)
+                if (fi.Status != (long)UPDATESTATUS.UPLOADING)
                 {
                     throw new UnauthorizedAccessException();    // 状態が通信中でないので、更新開始できない
                 }
@@ -426,18 +426,18 @@ namespace ScannerManagementServiceLibrary
                 // Extra bytes beyond that do not fail the request.
                 if (fe.Length >= fi.DeclaredSize)
                 {
-                    fi.Status = 2;   // ２：通信完了
+                    fi.Status = (long)UPDATESTATUS.UPLOADED;   // ２：通信完了
                 }
                 else
                 {
-                    fi.Status = 1;    // そのまま
+                    fi.Status = (long)UPDATESTATUS.UPLOADING;    // そのまま
                 }
 
                 // xmlファイル更新
                 SaveInfoFile(xmlFilePath, fi);
                 // The update manager is notified only on the call that completes the transfer,
                 // because later calls fail the status 1 check.
-                if(fi.Status == 2)
+                if(fi.Status == (long)UPDATESTATUS.UPLOADED)
                 {   // ２：通信完了⇒更新ファイル作成通知
                     NotifyToUpdateMgr(FileID);
                 }
@@ -486,7 +486,7 @@ namespace ScannerManagementServiceLibrary
                 {
                     //- 状態ファイル読み出し
                     UpdateFileInfo fi = LoadInfoFile(xmlFilePath);
-                    if ((fi.Status == 3) || (fi.Status == 1))
+                    if ((fi.Status == (long)UPDATESTATUS.INSTALLING) || (fi.Status == (long)UPDATESTATUS.UPLOADING))
                     {
                         throw new UnauthorizedAccessException();    // 状態が「完了」または「通信中」
                     }
