@@ -67,7 +67,7 @@ namespace ScannerManagementServiceLibrary
                     Array.Copy(BitConverter.GetBytes(0x00008001), 0, SendMessage, 0, 4);        // メッセージID
                     // The message is a fixed 64-byte block: 4 bytes of message ID, 4 bytes of
                     // character count, then UTF-16 name bytes from offset 8. That leaves 56 bytes,
-                    // or 28 characters; a 16-digit ID from CreateNewFileID takes 32 bytes and
+                    // or 28 characters; an 18-digit ID from CreateNewFileID takes 36 bytes and
                     // fits.
                     Array.Copy(BitConverter.GetBytes(FileID.Length), 0, SendMessage, 4, 4);                 // 文字数
 
@@ -110,7 +110,7 @@ namespace ScannerManagementServiceLibrary
         /// </summary>
         public string FileID { get; set; }             // 更新情報ファイルID
         /// <summary>
-        /// Status values used here: 1 = transfer in progress, 2 = transfer complete, 3 = completed.
+        /// Status values used here: 1 = transfer in progress, 2 = transfer complete, 3 = installing.
         /// Deletion is refused while the status is 1 or 3.
         /// </summary>
         public long Status { get; set; }        // 状態
