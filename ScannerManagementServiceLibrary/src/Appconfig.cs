@@ -36,10 +36,10 @@ namespace ScannerManagementServiceLibrary
             }
             System.Xml.XmlDocument doc_Appconfig = new System.Xml.XmlDocument();
             doc_Appconfig.Load(AppFile);
-            // Only the first Appconfig element is read; if none exists, Appconfig[0] is null and
+            // Only the first Appconfig element is read; if none exists, AppconfigNodes[0] is null and
             // the loop throws.
-            System.Xml.XmlNodeList Appconfig = doc_Appconfig.GetElementsByTagName("Appconfig");
-            foreach (XmlNode AppNode in Appconfig[0].ChildNodes)
+            System.Xml.XmlNodeList AppconfigNodes = doc_Appconfig.GetElementsByTagName("Appconfig");
+            foreach (XmlNode AppNode in AppconfigNodes[0].ChildNodes)
             {
                 // Load throws ArgumentException on a duplicate element name; loading twice also
                 // throws, because keys from the first load remain.

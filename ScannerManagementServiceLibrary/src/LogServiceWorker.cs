@@ -74,39 +74,39 @@ namespace ScannerManagementServiceLibrary
 
         public LogInformation GetLogInformation()
         {
-            LogInformation Token = new LogInformation();
+            LogInformation Information = new LogInformation();
             try
             {
                 // The log level is reported even when no archive exists.
-                Token.LogType = (long)GetLogType();
+                Information.LogType = (long)GetLogType();
                 if (!File.Exists(DataInfoPath))
                 {
-                    Token.FileName = "";
-                    Token.Size = 0;
-                    Token.TimeCreated = "";
-                    Token.Status = (long)LOGSTATUS.WAITE;
-                    return Token;
+                    Information.FileName = "";
+                    Information.Size = 0;
+                    Information.TimeCreated = "";
+                    Information.Status = (long)LOGSTATUS.WAITE;
+                    return Information;
                 }
                 LogFileInfo Info = LoadInfoFile(DataInfoPath);
                 string LogFilePath = CreateLogFilePath(Info.FileID);
                 if (File.Exists(LogFilePath))
                 {
                     FileInfo file = new FileInfo(LogFilePath);
-                    Token.FileName = file.Name;
-                    Token.Size = file.Length;
+                    Information.FileName = file.Name;
+                    Information.Size = file.Length;
                     // "O" gives a round-trip ISO 8601 timestamp, for example
                     // 2024-01-02T03:04:05.0000000+09:00.
-                    Token.TimeCreated = file.CreationTime.ToString("O");
-                    Token.Status = Info.Status;
+                    Information.TimeCreated = file.CreationTime.ToString("O");
+                    Information.Status = Info.Status;
                 }
                 else
                 {
-                    Token.FileName = "";
-                    Token.Size = 0;
-                    Token.TimeCreated = "";
-                    Token.Status = (long)LOGSTATUS.WAITE;
+                    Information.FileName = "";
+                    Information.Size = 0;
+                    Information.TimeCreated = "";
+                    Information.Status = (long)LOGSTATUS.WAITE;
                 }
-                return Token;
+                return Information;
             }
             catch (Exception e)
             {
